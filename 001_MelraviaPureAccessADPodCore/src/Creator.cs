@@ -4,7 +4,8 @@ using Melravia.PureAccess.ADPod.Data;
 using Melravia.PureAccess.ADPod.Service.ActiveDirectory;
 using Melravia.PureAccess.ADPod.Service.PureAccess;
 using Melravia.PureAccess.ADPod.Service.Translation;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Lifetime;
 using System.Security.Cryptography;
 using Util.Security;
 

@@ -219,7 +219,7 @@ namespace Melravia.PureAccess.ADPod.Core
                         "Some of the Fields Required for the Initial Full Sync are Missing." +
                         "\nFirst Name Mapped: " + IsPropertyInFieldMapping("firstName") +
                         ", Last Name Mapped: " + IsPropertyInFieldMapping("lastName") +
-                        ", Group Mapping Mapped: " + IsGroupMappingEmpty());
+                        ", Group Mapping Mapped: " + !IsGroupMappingEmpty());
                 }
             }
             catch (Exception ex)

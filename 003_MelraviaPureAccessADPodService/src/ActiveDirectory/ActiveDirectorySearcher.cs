@@ -62,7 +62,7 @@ namespace Melravia.PureAccess.ADPod.Service.ActiveDirectory
         /// Escapes the characters that are special in an LDAP filter value, e.g. "a*b" becomes
         /// "a\2ab".
         /// </summary>
-        private static string EscapeLdapFilterValue(string value)
+        internal static string EscapeLdapFilterValue(string value)
         {
             if (value == null)
                 return null;

@@ -24,18 +24,19 @@ namespace Melravia.PureAccess.ADPod.Service.ActiveDirectory
         }
 
         /// <summary>
-        /// Reports success without contacting the directory, so the catch branch is never reached
-        /// by the shown body.
+        /// Succeeds when the directory gives the service account's own entry; a failed connection
+        /// is reported in the catch branch.
         /// </summary>
         public ADConnectionTestResult TestConnection()
         {
             ADConnectionTestResult result;
             try
             {
+                bool accountFound = activeDirectoryDao.TestConnection() != null;
                 result = new ADConnectionTestResult
                 {
-                    Success = true,
-                    Message = string.Empty
+                    Success = accountFound,
+                    Message = accountFound ? string.Empty : "Service account not found"
                 };
             }
             catch (Exception ex)
