@@ -39,5 +39,4 @@ cat > "$work/LocalConfig.json" <<JSON
 }
 JSON
 export ADPOD_SETTINGS=${ADPOD_SETTINGS:-$work/LocalConfig.json}
-export PLATFORM_URL="http://127.0.0.1:$platform_port"
 "$@"
