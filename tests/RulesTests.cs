@@ -66,6 +66,24 @@ namespace Melravia.PureAccess.ADPod.Tests
         }
 
         [Fact]
+        public void FullSyncSendsNothingWhenAGroupFailsAndSchedulesWhenNoUsersAreFound()
+        {
+            var manager = new FullSyncManager(pureAccess.Object, activeDirectory.Object, configDao.Object)
+                { RunInterval = 24, UserFieldMappings = Fields("firstName", "lastName"), GroupMapping = Groups("g") };
+            activeDirectory.Setup(ad => ad.GetAllUsersFromMappedGroups(It.IsAny<ADFieldMapping>(), It.IsAny<ADGroupMapping>(), It.IsAny<bool>())).Returns(new List<SynchUser> { new SynchUser() });
+            activeDirectory.Setup(ad => ad.GetUsersFromGroup("g", It.IsAny<bool>())).Throws(new InvalidOperationException("directory busy"));
+
+            Assert.Contains("directory busy", StandIns.Console(manager.RunInitial));
+            pureAccess.Verify(pa => pa.SendUsersInitialFullSync(It.IsAny<IList<SynchUser>>(), It.IsAny<ADFieldMapping>()), Times.Never);
+            configDao.Verify(dao => dao.SaveLocalConfig(), Times.Never);
+
+            activeDirectory.Setup(ad => ad.GetAllUsersFromMappedGroups(It.IsAny<ADFieldMapping>(), It.IsAny<ADGroupMapping>(), It.IsAny<bool>())).Returns((IList<SynchUser>)null);
+            activeDirectory.Setup(ad => ad.GetUsersFromGroup("g", It.IsAny<bool>())).Returns(new List<SynchUser>());
+            manager.RunInitial();
+            configDao.Verify(dao => dao.SaveLocalConfig(), Times.Once);
+        }
+
+        [Fact]
         public void PollFallsBackToDefaultIntervalsAndSendsOnlyWhatIsAsked()
         {
             pureAccess.Setup(pa => pa.GetADConfiguration()).Returns(new ADConfiguration { PollInterval = 0, SynchInterval = -1 });

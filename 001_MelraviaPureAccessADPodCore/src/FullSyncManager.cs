@@ -85,8 +85,8 @@ namespace Melravia.PureAccess.ADPod.Core
         }
 
         /// <summary>
-        /// Returns an empty list when the facade throws, and returns null if the facade returns
-        /// null. The log line records which of these happened.
+        /// Logs and rethrows when the facade throws, so the run is not counted complete, and
+        /// returns an empty list if the facade returns null. The log line records which happened.
         /// </summary>
         private IList<SynchUser> BuildUsersAndGroup()
         {
@@ -99,11 +99,10 @@ namespace Melravia.PureAccess.ADPod.Core
             }
             catch (Exception ex)
             {
-                // Only ex.InnerException is logged, so an exception with no inner exception is
-                // logged without its details.
-                LogUtil.Error("Failed to Build UsersAndGroups", ex.InnerException);
+                LogUtil.Error("Failed to Build UsersAndGroups", ex);
+                throw;
             }
-            return usersAndGroups;
+            return usersAndGroups ?? new List<SynchUser>();
             
         }
 
@@ -148,7 +147,8 @@ namespace Melravia.PureAccess.ADPod.Core
             }
             catch (Exception ex)
             {
-                LogUtil.Error("Couldn't Process Groups For Users", ex.InnerException);
+                LogUtil.Error("Couldn't Process Groups For Users", ex);
+                throw;
             }
             finally
             {
@@ -224,7 +224,7 @@ namespace Melravia.PureAccess.ADPod.Core
             }
             catch (Exception ex)
             {
-                LogUtil.Error("Couldn't Complete Full Sync", ex.InnerException);
+                LogUtil.Error("Couldn't Complete Full Sync", ex);
             }
             finally
             {

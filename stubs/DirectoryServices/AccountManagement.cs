@@ -1,3 +1,4 @@
+using System;
 // Directory client replacement (stand-in, used off Windows): the System.DirectoryServices.AccountManagement
 // types that the service calls, finding groups through the replacement DirectorySearcher.
 using System.Collections.Generic;
@@ -82,9 +83,14 @@ namespace System.DirectoryServices.AccountManagement
         }
     }
 
-    public class PrincipalSearchResult<T> : ReadOnlyCollection<T>
+    public class PrincipalSearchResult<T> : ReadOnlyCollection<T>, IDisposable
     {
         internal PrincipalSearchResult(IList<T> principals) : base(principals)
+        {
+        }
+
+        // The results are read in full when the search runs, so there is nothing left to release.
+        public void Dispose()
         {
         }
     }

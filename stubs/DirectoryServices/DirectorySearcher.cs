@@ -1,3 +1,4 @@
+using System;
 // Directory client replacement (stand-in, used off Windows): the System.DirectoryServices search
 // types that the service calls, with those members only, over LDAP through LdapSession.
 using System.Collections.Generic;
@@ -63,9 +64,14 @@ namespace System.DirectoryServices
         public ResultPropertyCollection Properties { get; }
     }
 
-    public class SearchResultCollection : ReadOnlyCollection<SearchResult>
+    public class SearchResultCollection : ReadOnlyCollection<SearchResult>, IDisposable
     {
         internal SearchResultCollection(IList<SearchResult> results) : base(results)
+        {
+        }
+
+        // The results are read in full when the search runs, so there is nothing left to release.
+        public void Dispose()
         {
         }
     }

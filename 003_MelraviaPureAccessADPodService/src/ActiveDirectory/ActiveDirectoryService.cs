@@ -106,7 +106,7 @@ namespace Melravia.PureAccess.ADPod.Service.ActiveDirectory
                 // feed the same translator.
                 if (usePrincipalContext == false)
                 {
-                    SearchResultCollection results = activeDirectoryDao.GetAllGroups();
+                    using SearchResultCollection results = activeDirectoryDao.GetAllGroups();
                     // A null collection is reported as a failure result instead of being passed to
                     // the translator.
                     if (results == null)
@@ -121,7 +121,7 @@ namespace Melravia.PureAccess.ADPod.Service.ActiveDirectory
                 }
                 else
                 {
-                    PrincipalSearchResult<Principal> groups = activeDirectoryDao.GetAllGroupsUsingPrincipal();
+                    using PrincipalSearchResult<Principal> groups = activeDirectoryDao.GetAllGroupsUsingPrincipal();
                     adGroups = groupTranslator.Translate(groups);
                 }
 
