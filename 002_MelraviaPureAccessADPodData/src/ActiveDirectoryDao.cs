@@ -138,14 +138,16 @@ namespace Melravia.PureAccess.ADPod.Data
 
         public IList<SearchResult> GetUsers()
         {
-            return ActiveDirectorySearcher.GetAllUsers(this.CreateSearcher()).Cast<SearchResult>().ToList();
+            using (var results = ActiveDirectorySearcher.GetAllUsers(this.CreateSearcher()))
+                return results.Cast<SearchResult>().ToList();
         }
 
         public IList<SearchResult> ExecuteLDAPQuery(string queryText)
         {
             var searcher = this.CreateSearcher();
             searcher.Filter = queryText;
-            return searcher.FindAll().Cast<SearchResult>().ToList();
+            using (var results = searcher.FindAll())
+                return results.Cast<SearchResult>().ToList();
         }
 
         public PrincipalSearchResult<Principal> GetAllGroupsUsingPrincipal()
