@@ -1,6 +1,6 @@
-using System;
 // Directory client replacement (stand-in, used off Windows): the System.DirectoryServices.AccountManagement
 // types that the service calls, finding groups through the replacement DirectorySearcher.
+using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 

@@ -1,6 +1,6 @@
-using System;
 // Directory client replacement (stand-in, used off Windows): the System.DirectoryServices search
 // types that the service calls, with those members only, over LDAP through LdapSession.
+using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.DirectoryServices.Protocols;
