@@ -23,7 +23,7 @@ namespace Melravia.PureAccess.ADPod.Core
         private ADConfiguration adConfiguration;
 
         private const int SLEEPYTIME = 15000;
-        private const int DEFAULT_FULL_SYNC_INTERVAL = 24;
+        internal const int DEFAULT_FULL_SYNC_INTERVAL = 24;
 
         /// <summary>
         /// The field is volatile because Stop runs on another thread and must be seen by the loop

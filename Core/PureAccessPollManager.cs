@@ -59,7 +59,7 @@ namespace Melravia.PureAccess.ADPod.Core
             if (result.Configuration != null)
             {
                 this.localConfigManager.LocalConfig.PollInterval = result.Configuration.PollInterval > 0 ? result.Configuration.PollInterval : 5;
-                this.localConfigManager.LocalConfig.SynchInterval = result.Configuration.SynchInterval > 0 ? result.Configuration.SynchInterval : 24;
+                this.localConfigManager.LocalConfig.SynchInterval = result.Configuration.SynchInterval > 0 ? result.Configuration.SynchInterval : MainService.DEFAULT_FULL_SYNC_INTERVAL;
             }
           
             return result;
@@ -73,8 +73,7 @@ namespace Melravia.PureAccess.ADPod.Core
                 return;
             }
            
-            if (result.FieldMappings != null &&
-                result.FieldMappings != null && result.FieldMappings.adFieldMapping != null)
+            if (result.FieldMappings != null && result.FieldMappings.adFieldMapping != null)
             {
                 LogUtil.Debug("Field Mappings:");
                 result.FieldMappings.adFieldMapping.ForEach(mapping =>
@@ -90,8 +89,7 @@ namespace Melravia.PureAccess.ADPod.Core
                 LogUtil.Debug("Field Mappings from Pure Access are null");
             }
 
-            if (result.GroupMappings != null &&
-                result.GroupMappings != null && result.GroupMappings.AdGroupMapping != null)
+            if (result.GroupMappings != null && result.GroupMappings.AdGroupMapping != null)
             {
                 LogUtil.Debug("Group Mappings:");
                 result.GroupMappings.AdGroupMapping.ForEach(mapping =>
