@@ -149,9 +149,7 @@ namespace Melravia.PureAccess.ADPod.Service.ActiveDirectory
             // Requests only the DN attribute, enough to check that the change query runs.
             attributesToReturn.Add("dn");
 
-            SearchResponse response = activeDirectoryDao.GetChangesFromAD(attributesToReturn.ToArray(), searchDeltaToken);
-
-            return response;
+            return activeDirectoryDao.GetChangesFromAD(attributesToReturn.ToArray(), searchDeltaToken);
         }
 
         public PartialSynchResults GetChangesFromAD(string[] userAttributesToReturn, byte[] searchDeltaToken)
@@ -172,9 +170,8 @@ namespace Melravia.PureAccess.ADPod.Service.ActiveDirectory
                 // so the loop queries again with a null cookie.
                 foreach (DirectoryControl control in response.Controls)
                 {
-                    if (control is DirSyncResponseControl)
+                    if (control is DirSyncResponseControl dirSyncResponse)
                     {
-                        DirSyncResponseControl dirSyncResponse = control as DirSyncResponseControl;
                         cookie = dirSyncResponse.Cookie;
                         moreData = dirSyncResponse.MoreData;
                         break;
@@ -277,8 +274,7 @@ namespace Melravia.PureAccess.ADPod.Service.ActiveDirectory
             foreach (var result in groupMapping.AdGroupMapping)
             {
                 LogUtil.Info("ActiveDirectoryService_GetAllUsersFromMappedGroups_ADGroupMapping.GroupMapping is " + (result == null ? "null" : "not null"));
-                string isNull = result.ADGroupGUID == null ? "true" : "false";
-                LogUtil.Info("ActiveDirectoryService_GetAllUsersFromMappedGroups result.ADGroupGUID is " + isNull);
+                LogUtil.Info("ActiveDirectoryService_GetAllUsersFromMappedGroups result.ADGroupGUID is " + (result.ADGroupGUID == null ? "true" : "false"));
                 // Mappings without a group GUID are skipped.
                 if (result.ADGroupGUID != null)
                 {
