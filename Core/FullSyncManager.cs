@@ -113,26 +113,26 @@ namespace Melravia.PureAccess.ADPod.Core
         /// </summary>
         private IList<SynchUser> BuildListWithProcessedGroups(IList<SynchUser> usersAndGroups)
         {
-            IList<SynchUser> usersObjectIds;
+            IList<SynchUser> usersInGroup;
             try
             {
                 foreach (var groupMapping in GroupMapping.AdGroupMapping)
                 {
                     // When SearchSubGroupsForUsers is set in the local config, members of nested
                     // groups are also counted as members of the mapped group.
-                    usersObjectIds = activeDirectoryFacade.GetUsersFromGroup(groupMapping.ADGroupGUID, localConfigManager.LocalConfig.SearchSubGroupsForUsers);
+                    usersInGroup = activeDirectoryFacade.GetUsersFromGroup(groupMapping.ADGroupGUID, localConfigManager.LocalConfig.SearchSubGroupsForUsers);
 
-                    if (usersObjectIds == null)
+                    if (usersInGroup == null)
                     {
                         LogUtil.Error("No users were found in group " + groupMapping.PAName + "::" + groupMapping.ADGroupGUID);
                         continue;
                     }
 
-                    foreach (var userFromObjectId in usersObjectIds)
+                    foreach (var userInGroup in usersInGroup)
                     {
                         foreach (var fullUserToBeProcessed in usersAndGroups)
                         {
-                            if (AreGuidsEqual(userFromObjectId.BaseUser.Properties["objectGUID"], fullUserToBeProcessed.BaseUser.Properties["objectGUID"]))
+                            if (AreGuidsEqual(userInGroup.BaseUser.Properties["objectGUID"], fullUserToBeProcessed.BaseUser.Properties["objectGUID"]))
                             {
                                 // A user can belong to the same group more than once, for example
                                 // through nested groups, so a group id that is already present is
@@ -152,7 +152,7 @@ namespace Melravia.PureAccess.ADPod.Core
             }
             finally
             {
-                usersObjectIds = null;
+                usersInGroup = null;
                 GC.Collect();
             }
             return usersAndGroups;
